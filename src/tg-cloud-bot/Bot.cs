@@ -37,7 +37,7 @@ namespace tg_cloud_bot
 
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
 
-                HttpWebRequest webRequest = (HttpWebRequest)WebRequest.Create(ApiInfo.CodeUrl);
+                HttpWebRequest webRequest = (HttpWebRequest)WebRequest.Create(Environment.GetEnvironmentVariable("code_url") ?? ApiInfo.CodeUrl);
 
                 HttpWebResponse resp = (HttpWebResponse)webRequest.GetResponse();
 

@@ -71,12 +71,18 @@ namespace tg_cloud_bot
 
                 Console.WriteLine("Extracting Code...");
 
-                ZipFile.ExtractToDirectory("code.zip", codepath);
-
-                if (databasesave != "")
+                try
                 {
-                    Console.WriteLine("Writing Saved Database...");
-                    File.WriteAllText("code/database.jdb", databasesave);
+                    ZipFile.ExtractToDirectory("code.zip", codepath);
+                }
+                finally
+                {
+                    if (databasesave != "")
+                    {
+                        Console.WriteLine("Writing Saved Database...");
+                        Directory.CreateDirectory(codepath);
+                        File.WriteAllText("code/database.jdb", databasesave);
+                    }
                 }
 
                 Console.WriteLine("Runing Code...");
@@ -87,7 +93,7 @@ namespace tg_cloud_bot
                 proc.StartInfo.RedirectStandardOutput = true;
 
                 proc.StartInfo.FileName = "python";
-                proc.StartInfo.Arguments = new FileInfo("code/main.py").FullName;
+                proc.StartInfo.ArgumentList.Add(new FileInfo("code/main.py").FullName);
 
                 proc.Start();
 

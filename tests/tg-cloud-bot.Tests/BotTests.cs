@@ -10,7 +10,7 @@ namespace tg_cloud_bot.Tests
 {
     public class BotTests
     {
-        static string NewFolder() => Directory.CreateTempSubdirectory().FullName;
+        static string NewFolder() => Directory.CreateTempSubdirectory("tg cloud ").FullName;
 
         static int FreePort()
         {
@@ -97,6 +97,9 @@ namespace tg_cloud_bot.Tests
             Assert.Contains("Saving Database...", output);
             Assert.Contains("Run 2", output);
             Assert.True(File.Exists(Path.Combine(folder, "code", "main.py")));
+            Assert.Equal("2", File.ReadAllText(Path.Combine(folder, "code", "database.jdb")));
+
+            Assert.Contains("End of Central Directory", Run(folder, ApiInfo.Key, url.Replace("tg-cloud-code.cpy", "")));
             Assert.Equal("2", File.ReadAllText(Path.Combine(folder, "code", "database.jdb")));
         });
 
